@@ -8,6 +8,7 @@ using System.CommandLine.Builder;
 using System.CommandLine.Hosting;
 using System.CommandLine.Invocation;
 using System.CommandLine.IO;
+using System.CommandLine.NamingConventionBinder;
 using System.CommandLine.Parsing;
 using System.CommandLine.Rendering;
 using System.CommandLine.Rendering.Views;
@@ -25,10 +26,12 @@ namespace Dalrilor.Utilities.MobileConfig
     {
         public static async Task<int> Main(string[] args)
         {
-            return await new CommandLineBuilder()
-                .AddCommand(CreateListCommand())
-                .AddCommand(CreateInstallCommand())
-                .AddCommand(CreateRemoveCommand())
+            return await new CommandLineBuilder(new RootCommand
+                {
+                    CreateListCommand(),
+                    CreateInstallCommand(),
+                    CreateRemoveCommand()
+                })
                 .UseHost(_ => new HostBuilder()
                     .ConfigureServices((hostContext, services) =>
                     {
@@ -75,8 +78,8 @@ namespace Dalrilor.Utilities.MobileConfig
         private static Task<int> Install(InvocationContext context, IHost host,
             string udid, FileInfo license, FileInfo profile)
         {
-            // A non-acknowledged status is written to standard error, but the command still
-            // returns ExitCode.Success.
+            // A non-acknowledged status is written to standard error and the command returns
+            // ExitCode.InvalidOperation.
             return CommonOptions.Execute(context, host, udid, license, async (muxer, device, cancellationToken) =>
             {
                 context.Console.Out.WriteLine($"Installing configuration profile {profile.Name} on device {device.Udid}");
@@ -96,7 +99,8 @@ namespace Dalrilor.Utilities.MobileConfig
                     }
                     else
                     {
-                        context.Console.Error.WriteLine($"An error occurred whiel installing the configuration profile {status}.");
+                        context.Console.Error.WriteLine($"An error occurred while installing the configuration profile {status}.");
+                        return ExitCode.InvalidOperation;
                     }
                 }
 
@@ -171,7 +175,7 @@ namespace Dalrilor.Utilities.MobileConfig
                     // VirtualTerminal so rendering still works.
                     if (!(console is ITerminal))
                     {
-                        console = new VirtualTerminal(console);
+                        console = new VirtualTerminal(console, VirtualTerminalMode.TryEnable());
                     }
 
                     var screen = new ScreenView(renderer, console)
@@ -220,7 +224,7 @@ namespace Dalrilor.Utilities.MobileConfig
             // An omitted version binds as 0, the default for int.
             result.Add(new Option<int>(
                    aliases: new string[] { "--version", "-v" },
-                   description: "Identifier of the configuration profile to remove")
+                   description: "Version of the configuration profile to remove")
             {
                 ArgumentHelpName = "version"
             });
