@@ -1,9 +1,3 @@
-using System.CommandLine;
-using System.CommandLine.Invocation;
-using System.CommandLine.IO;
-using System.IO;
-using IOPath = System.IO.Path;
-
 namespace Dalrilor.Utilities
 {
     /// <summary>
