@@ -6,11 +6,11 @@ namespace Dalrilor.Utilities
     public enum ExitCode
     {
         Success = 0,
-        LicenseNotFound = (-1),
-        LicenseInvalid = (-2),
-        DeviceNotFound = (-3),
-        InvalidOperation = (-4),
-        InsufficientPermissions = (-5),
-        NotSupported = (-6)
+        LicenseNotFound = -1,
+        LicenseInvalid = -2,
+        DeviceNotFound = -3,
+        InvalidOperation = -4,
+        InsufficientPermissions = -5,
+        NotSupported = -6
     }
 }
