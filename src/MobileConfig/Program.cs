@@ -95,7 +95,7 @@ namespace Dalrilor.Utilities.MobileConfig
                     var status = await mdm.InstallProfile(data, cancellationToken).ConfigureAwait(false);
                     if (status == Dalrilor.Devices.iOS.Mdm.MdmStatusCode.Acknowledged)
                     {
-                        context.Console.Out.WriteLine($"Successfully installed the configuration profile.");
+                        context.Console.Out.WriteLine("Successfully installed the configuration profile.");
                     }
                     else
                     {
@@ -249,7 +249,7 @@ namespace Dalrilor.Utilities.MobileConfig
                     // The status of the removal is not checked; the success message is written
                     // whenever the call completes without throwing.
                     await mdm.RemoveProfile(identifier, uuid, version, cancellationToken).ConfigureAwait(false);
-                    context.Console.Out.WriteLine($"Successfully removed the configuration profile.");
+                    context.Console.Out.WriteLine("Successfully removed the configuration profile.");
                 }
 
                 return ExitCode.Success;
